@@ -11,7 +11,6 @@ using TORBEVEX.UtilityLib;
 using Fdt.Communication;
 using System.Collections;
 using TORBEVEX.Interop.Interfaces;
-using Fdt.Communication.Cip.EthernetIP;
 
 namespace TORBEVEX.CipCommunication
 {

@@ -3,7 +3,6 @@ namespace TORBEVEX.CipCommunication
     using System;
     using System.Threading;
     using Fdt.Dtm.Cip.EtherNetIP;
-    using Fdt.Dtm.Exceptions;
     using Fdt.Dtm.Network.Cip;
     using TORBEVEX.ConfigurationController.Cet;
     using TORBEVEX.Exceptions;
