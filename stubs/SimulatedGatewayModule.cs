@@ -209,10 +209,14 @@ namespace Stubs
                 (uint)(version.Major << 24 | version.Minor << 16 | version.Build << 8 | version.Revision));
         }
 
-        /// <summary>Answer: control, service, command | 0x80, length (2 bytes, from the status on), status, data.</summary>
+        /// <summary>
+        /// Answer: control, service, command | 0x80, length (2 bytes, from the status on), status, data.
+        /// A refusal has the size of the command's answer too, its data zeros.
+        /// </summary>
         private static byte[] Frame(byte command, byte status, params byte[][] data)
         {
-            byte[] body = data.SelectMany(part => part).ToArray();
+            int size = command == Connect ? 12 : command == GetCurrentState ? 33 : 0;
+            byte[] body = data.SelectMany(part => part).Concat(new byte[size]).Take(size).ToArray();
             return new byte[] { 0x00, 0x02, (byte)(command | 0x80) }
                 .Concat(BitOperations.FromUInt16((ushort)(1 + body.Length)))
                 .Concat(new[] { status }).Concat(body).ToArray();
