@@ -413,9 +413,8 @@ namespace TORBEVEX.CipCommunication
             {
                 CipTransactionRequest disconnectRequest = CreateDisconnectRequest();
                 CipTransactionResponse disconnectResponse = _cipCommunicationHandler.SendExplicitMessage(disconnectRequest);
-                // IsConnected is not reset here, so it stays true even after a successful
-                // disconnect.
                 isDisconnected = HandleDisconnectResponse(disconnectResponse);
+                IsConnected = !isDisconnected;
             }
             catch (FxmException ex)
             {

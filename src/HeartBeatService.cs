@@ -97,8 +97,8 @@ namespace TORBEVEX.CipCommunication
                 // The event must be reset before the new thread starts. A stop event left over
                 // from the last run would otherwise end the loop before its first heartbeat.
                 _stopHeartBeatEvent.Reset();
-                // IsHeartBeatServiceRunning becomes true only once the thread runs. A Stop called
-                // right after Start can see false and return without stopping it.
+                // Set before the thread starts, so a Stop called right after Start stops it.
+                this.IsHeartBeatServiceRunning = true;
                 _heartBeatServiceThread = new Thread(() => ProcessHeartBeat(heartBeatServiceErrorCallback));
                 _heartBeatServiceThread.Start();
                 isSucceeded = true;
@@ -182,8 +182,6 @@ namespace TORBEVEX.CipCommunication
         {
             try
             {
-                this.IsHeartBeatServiceRunning = true;
-
                 // Calculate the timespan to sleep in milliseconds.
                 int timespanInMilliseconds = (int)_cipDtmObject.HeartBeatPollingFrequency * 1000;
 
