@@ -58,6 +58,10 @@ namespace TORBEVEX.CipCommunication.Tests
         /// <summary>A copy of the shipped DtmConfig.xml with the changes given as "Section/Key=Value;...".</summary>
         internal static string ConfigWith(string settings)
         {
+            if (settings.Length == 0)
+            {
+                return ShippedConfigPath;
+            }
             XDocument config = XDocument.Load(ShippedConfigPath);
             foreach (string[] setting in settings.Split(';', StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => s.Split('/', '=')))
