@@ -41,12 +41,11 @@ namespace TORBEVEX.CipCommunication.Example
 
             ConsoleCaller caller = new ConsoleCaller();
             CommunicationController controller = new CommunicationController();
-            controller.Initialize(new SimulatedCipChannel(), caller, caller, caller, dtmConfigFilePath,
-                new CetControlDtmConfigurationHander(configuration), caller);
-
             bool isReady;
             try
             {
+                controller.Initialize(new SimulatedCipChannel(), caller, caller, caller, dtmConfigFilePath,
+                    new CetControlDtmConfigurationHander(configuration), caller);
                 isReady = controller.PrepareCommunication(args[0]);
             }
             catch (FxmException exception)

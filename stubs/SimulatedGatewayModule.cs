@@ -2,6 +2,7 @@
 // SimulatedCipChannel (nothing goes on a network). It answers Get_Attributes_All of its identity
 // object, the DTM object's command frames (service 0x4F) and Get/Set_Attribute_Single of the
 // attributes it is given. Its identity and firmware are those that src/DtmConfig.xml expects.
+// Like a real module, it drops a DTM session whose heartbeats stop (five periods unheard).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -48,6 +49,7 @@ namespace Stubs
             new Dictionary<(ushort, ushort, ushort), byte[]>();
         private uint _lastConnectionId;
         private uint _connectionId;
+        private long _lastHeardTicks;
 
         /// <summary>Puts a module holding the given configuration at the IP address.</summary>
         public SimulatedGatewayModule(string ipAddress, byte[] configuration)
@@ -79,7 +81,7 @@ namespace Stubs
         /// <summary>Whether a DTM session is open.</summary>
         public bool HasOpenSession
         {
-            get { lock (_attributes) { return _connectionId != 0; } }
+            get { lock (_attributes) { this.DropExpiredSession(); return _connectionId != 0; } }
         }
 
         /// <summary>Adds an attribute, or sets its value.</summary>
@@ -167,6 +169,7 @@ namespace Stubs
         private byte[] AnswerDtmObject(byte[] request)
         {
             byte command = request[2];
+            this.DropExpiredSession();
             if (command == Connect)
             {
                 if (_connectionId != 0)
@@ -174,6 +177,7 @@ namespace Stubs
                     return Frame(command, MasterAlreadyPresent);
                 }
                 _connectionId = ++_lastConnectionId;
+                _lastHeardTicks = Environment.TickCount64;
                 return Frame(command, StatusOk, BitOperations.FromUInt32(_connectionId), new byte[4],
                     BitOperations.FromUInt32(HeartBeatPollingFrequency));
             }
@@ -181,6 +185,7 @@ namespace Stubs
             {
                 return Frame(command, BadConnectionId);
             }
+            _lastHeardTicks = Environment.TickCount64;
             switch (command)
             {
                 case GetCurrentState:
@@ -199,6 +204,15 @@ namespace Stubs
                     return Frame(command, StatusOk);
                 default:
                     return Frame(command, UnexpectedError);
+            }
+        }
+
+        /// <summary>Closes the open session when it has not been heard from for five heartbeat periods.</summary>
+        private void DropExpiredSession()
+        {
+            if (_connectionId != 0 && Environment.TickCount64 - _lastHeardTicks > 5000 * HeartBeatPollingFrequency)
+            {
+                _connectionId = 0;
             }
         }
 

@@ -144,7 +144,7 @@ namespace TORBEVEX.CipCommunication.Tests
         }
 
         [Fact]
-        public void Abort_SkipsTheTransactionsThatFollow()
+        public void Abort_SkipsTheTransactionsThatFollowUntilTheNextConnect()
         {
             using Rig rig = new Rig();
             rig.Module.SetAttribute(ParameterClass, 1, 1, new byte[] { 0x2A, 0x00 });
@@ -159,6 +159,12 @@ namespace TORBEVEX.CipCommunication.Tests
             Assert.Equal(ParameterAccessResult.Aborted, Rig.Access(callback =>
                 handler.ReadParameters(model, mapping, new[] { "Speed" }, callback, null)));
             Assert.Null(model["Speed"]);
+
+            SpinWait.SpinUntil(() => !rig.Module.HasOpenSession, TimeSpan.FromSeconds(10));
+            Assert.True(rig.Controller.PrepareCommunication(rig.Address));
+            Assert.Equal(ParameterAccessResult.Succeeded, Rig.Access(callback =>
+                handler.ReadParameters(model, mapping, new[] { "Speed" }, callback, null)));
+            Assert.Equal(new byte[] { 0x2A, 0x00 }, model["Speed"]);
         }
     }
 }
