@@ -593,6 +593,12 @@ namespace TORBEVEX.CipCommunication
                 // from an aborted run are therefore never mapped or committed.
                 if (this.IsNotAborted())  // Process, only if not aborted.
                 {
+                    // A request that failed with an exception has no response, so the job failed.
+                    if (transactionResponses.Count < transactionRequests.Count)
+                    {
+                        throw new FxmException("A parameter access request got no response!");
+                    }
+
                     // Update the every parameter of the working copy by the TransactionResponses.
                     busMappingJob.MapTransactionResponses(
                         transactionResponses,

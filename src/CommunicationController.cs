@@ -220,10 +220,9 @@ namespace TORBEVEX.CipCommunication
             }
             catch (FxmException exception)
             {
-                // Release failures are logged only; this method returns true whenever no
-                // unexpected exception escapes, so a caller cannot tell a logged failure from
-                // success.
+                // Release failures are logged and reported as false.
                 FxmExceptionHandler.LogException(exception);
+                return false;
             }
             catch (Exception exception)
             {
