@@ -167,17 +167,17 @@ namespace TORBEVEX.CipCommunication
         /// </summary>
         private const int Cip_Prm_Connect_ResponseDataLength = 18;
         private const int Cip_Prm_Disconnect_ResponseDataLength = 6;
-        private const int Cip_Prm_GetCurrentState_ResponseLength = 39;
+        private const int Cip_Prm_GetCurrentState_ResponseDataLength = 39;
         private const int Cip_Prm_HeartBeat_ResponseDataLength = 6;
 
         /// <summary>
         /// Values expected in the length field of each response. They must match exactly, unlike
         /// the total-size minimums above.
         /// </summary>
-        private const UInt16 Cip_Prm_Connect_Length_1 = 13;
-        private const UInt16 Cip_Prm_Disconnect_Length_1 = 1;
-        private const UInt16 Cip_Prm_GetCurrentState_ResponseLength_1 = 34;
-        private const UInt16 Cip_Prm_HeartBeat_ResponseDataLength_1 = 1;
+        private const UInt16 Cip_Prm_Connect_ResponseLength = 13;
+        private const UInt16 Cip_Prm_Disconnect_ResponseLength = 1;
+        private const UInt16 Cip_Prm_GetCurrentState_ResponseLength = 34;
+        private const UInt16 Cip_Prm_HeartBeat_ResponseLength = 1;
 
         /// <summary>
         /// Byte offsets shared by every response frame: service at 1, command at 2, a 16-bit length
@@ -618,7 +618,7 @@ namespace TORBEVEX.CipCommunication
                 CheckResponseLength(
                     responseData,
                     DtmObjectSupportedDtmPlcCommand.Cmd_PRM_Connect,
-                    Cip_Prm_Connect_Length_1);
+                    Cip_Prm_Connect_ResponseLength);
 
                 // Connect uses its own status check, which maps the known connect failures to
                 // specific messages. The other commands report a generic message that contains the
@@ -665,7 +665,7 @@ namespace TORBEVEX.CipCommunication
                 CheckResponseLength(
                     responseData,
                     DtmObjectSupportedDtmPlcCommand.Cmd_PRM_Disconnect,
-                    Cip_Prm_Disconnect_Length_1);
+                    Cip_Prm_Disconnect_ResponseLength);
 
                 CheckResponseStatus(
                     responseData,
@@ -695,7 +695,7 @@ namespace TORBEVEX.CipCommunication
                 CheckResponseTransactionDataLength(
                     responseData,
                     DtmObjectSupportedDtmPlcCommand.Cmd_PRM_GetCurrentState,
-                    Cip_Prm_GetCurrentState_ResponseLength);
+                    Cip_Prm_GetCurrentState_ResponseDataLength);
 
                 CheckResponseService(
                     responseData,
@@ -707,7 +707,7 @@ namespace TORBEVEX.CipCommunication
                 CheckResponseLength(
                     responseData,
                     DtmObjectSupportedDtmPlcCommand.Cmd_PRM_GetCurrentState,
-                    Cip_Prm_GetCurrentState_ResponseLength_1);
+                    Cip_Prm_GetCurrentState_ResponseLength);
 
                 CheckResponseStatus(
                     responseData,
@@ -754,7 +754,7 @@ namespace TORBEVEX.CipCommunication
                 CheckResponseLength(
                     responseData,
                     DtmObjectSupportedDtmPlcCommand.Cmd_PRM_HeartBeat,
-                    Cip_Prm_HeartBeat_ResponseDataLength_1);
+                    Cip_Prm_HeartBeat_ResponseLength);
 
                 CheckResponseStatus(
                     responseData,
