@@ -151,12 +151,12 @@ namespace TORBEVEX.CipCommunication
 
             // Build the read/write requests to be given to the BusMappingJob.
             List<ParameterReadRequest> parameterReadRequests = (
-                from string paramId in parametersToRead
+                from paramId in parametersToRead
                 select new ParameterReadRequest() { ParameterId = paramId }).ToList<ParameterReadRequest>();
             // An empty collection gives an empty request list. That is how ReadParameters and
             // WriteParameters turn off the other half.
             List<ParameterWriteRequest> parameterWriteRequests = (
-                from string paramId in parametersToWrite
+                from paramId in parametersToWrite
                 select new ParameterWriteRequest() { ParameterId = paramId }).ToList<ParameterWriteRequest>();
 
             // Create a new working copy.
@@ -534,7 +534,7 @@ namespace TORBEVEX.CipCommunication
                     // Create a new TargetAddress instance containing the EtherNetIPNodeAddress.
                     TargetAddress targetAddress = new TargetAddress(ipNodeAddress);
                     // Create a new CipDevice instance containing the TargetAddress instance.
-                    CipDevice cipDevice = new CipDevice((DeviceScanInfo)scanInfo, targetAddress);
+                    CipDevice cipDevice = new CipDevice(scanInfo, targetAddress);
                     // Initiate the connection.
                     // If CipNetworkType.CIPBridged, needs to execute CipDtmObject.BridgeAndConnect().
                     // If CipNetworkType.CIPDirectConnection, call ICipTransportLayer.Connect().

@@ -513,7 +513,7 @@ namespace TORBEVEX.CipCommunication
         private byte[] CreateConnectRequestData()
         {
             List<byte> parameterData = new List<byte>();
-            parameterData.Add((byte)0); // Data: "0"
+            parameterData.Add(0); // Data: "0"
 
             
             // Control         : 0x00 : control byte (PC -> message canal)
@@ -853,7 +853,7 @@ namespace TORBEVEX.CipCommunication
 
             // A status of zero means success. Any other value always throws, and values not listed
             // in the switch get the generic unknown-error message.
-            if ((byte)receivedStatus == 0)
+            if (receivedStatus == DtmObjectResponseStatus.Cmd_PRM_Return_OK)
             {
                 return;
             }
@@ -888,7 +888,7 @@ namespace TORBEVEX.CipCommunication
         {
             DtmObjectResponseStatus receivedStatus = GetStatusFromResponse(responseData);
 
-            if ((byte)receivedStatus != 0)
+            if (receivedStatus != DtmObjectResponseStatus.Cmd_PRM_Return_OK)
             {
                 LastErrorMessage = String.Format(
                     CultureInfo.InvariantCulture,
