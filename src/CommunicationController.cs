@@ -565,9 +565,9 @@ namespace TORBEVEX.CipCommunication
             string dialogOutline = this.GetNls("DEVICE_TYPE_CHECK_FAILED_DIALOG_OUTLINE");
             string dialogMessage = dialogOutline + "\n\n";
 
-            string expectedTypeMessagePart1 = this.GetNls("DEVICE_TYPE_CHECK_FAILED_DIALOG_MESSAGE_EXPECTED_DEVICE_TYPE");
+            string expectedTypeMessage = this.GetNls("DEVICE_TYPE_CHECK_FAILED_DIALOG_MESSAGE_EXPECTED_DEVICE_TYPE");
             dialogMessage += string.Format(
-                expectedTypeMessagePart1,
+                expectedTypeMessage,
                 _deviceTypeChecker.ExpectedDeviceType.VendorId,
                 _deviceTypeChecker.ExpectedDeviceType.DeviceType,
                 _deviceTypeChecker.ExpectedDeviceType.ProductCode,
@@ -579,10 +579,10 @@ namespace TORBEVEX.CipCommunication
             // device, so a separate message is used in that case.
             if (null != _deviceTypeChecker.ConnectedDeviceType)
             {
-                string expectedTypeMessagePart2 = this.GetNls("DEVICE_TYPE_CHECK_FAILED_DIALOG_MESSAGE_CONNECTED_DEVICE_TYPE");
+                string connectedTypeMessage = this.GetNls("DEVICE_TYPE_CHECK_FAILED_DIALOG_MESSAGE_CONNECTED_DEVICE_TYPE");
                 dialogMessage +=
                     string.Format(
-                        expectedTypeMessagePart2,
+                        connectedTypeMessage,
                         _deviceTypeChecker.ConnectedDeviceType.VendorId,
                         _deviceTypeChecker.ConnectedDeviceType.DeviceType,
                         _deviceTypeChecker.ConnectedDeviceType.ProductCode,
